@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+
+namespace Landenia.Services;
+
+/// <summary>
+/// Adresses du portail et de l'authentification, et dossier de données local.
+/// </summary>
+public static class Config
+{
+    public const string ClientId = "<client-id>";
+
+    // Dossier de données (%LocalAppData%\Landenia), créé au besoin. Quand l'exe tourne depuis
+    // le dossier de build, il pointe sur un dossier parallèle (Landenia-dev).
+    public static string Dossier
+    {
+        get
+        {
+            string dossier = Path.Combine(Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData), Developpement ? "Landenia-dev" : "Landenia");
+            // CreateDirectory does nothing when the folder already exists, so every read can call
+            // it.
+            Directory.CreateDirectory(dossier);
+            return dossier;
+        }
+    }
+
+    /// <summary>
+    /// The trailing slashes keep the last segment when relative paths are resolved against these
+    /// URIs.
+    /// </summary>
+    public static readonly Uri Api      = new("https://landenia.example/landenia/app/");
+    public static readonly Uri Autoriser = new("https://id.landenia.example/application/o/authorize/");
+    public static readonly Uri Jeton    = new("https://id.landenia.example/application/o/token/");
+    public static readonly Uri Revoquer = new("https://id.landenia.example/application/o/revoke/");
+
+    /// <summary>Vrai quand l'exe tourne depuis le dossier de build de Visual Studio.</summary>
+    public static bool Developpement { get; } =
+        AppContext.BaseDirectory.Contains(@"\source\Landenia\bin\",
+            StringComparison.OrdinalIgnoreCase);
+}
