@@ -134,7 +134,41 @@ public sealed partial class ActualisationMessages
         return restante > TimeSpan.Zero ? restante : TimeSpan.Zero;
     }
 
-    public async Task RafraichirConversationsAsync(CancellationToken t)
+    /// <summary>
+    /// Un cycle : les non lus, puis la liste des conversations quand le total a changé, qu'aucune
+    /// liste n'est connue ou que la dernière a vieilli ; sinon le total seul est publié.
+    /// </summary>
+    private async Task CycleAsync(CancellationToken t)
+    {
+        int epoqueCycle;
+        lock (verrou)
+        {
+            epoqueCycle = epoque;
+            dernierDebut = maintenant();
+        }
+        try
+        {
+            var total = await lireNonlus(t).ConfigureAwait(false);
+            // Un Reinitialiser pendant la lecture : ce cycle appartient à l'ancienne session.
+            if (epoqueCycle != epoque) return;
+            var vieille = dernieresConversations is not { } lue || maintenant() - lue >= IntervalleConversations;
+            if (total != dernierTotal || DerniereListe is null || vieille)
+                await RafraichirConversationsAsync(t).ConfigureAwait(false);
+            else
+                PublierTotal(total);
+            if (epoqueCycle != epoque) return;
+            echecs = 0;
+            retryApres = null;
+        }
+        catch (ErreurLandenia e)
+        {
+            if (epoqueCycle != epoque) return;
+            echecs++;
+            retryApres = e.RetryApres;
+        }
+    }
+
+    public async Task RafraichirConversationsAsync(CancellationToken t = default)
     {
         var epoqueLecture = epoque;
         var conversations = await lireConversations.Invoke(t).ConfigureAwait(false);

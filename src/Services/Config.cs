@@ -29,10 +29,20 @@ public static class Config
     /// The trailing slashes keep the last segment when relative paths are resolved against these
     /// URIs.
     /// </summary>
-    public static readonly Uri Api      = new("https://landenia.example/landenia/app/");
-    public static readonly Uri Autoriser = new("https://id.landenia.example/application/o/authorize/");
-    public static readonly Uri Jeton    = new("https://id.landenia.example/application/o/token/");
-    public static readonly Uri Revoquer = new("https://id.landenia.example/application/o/revoke/");
+    public static readonly Uri Api      = Adresse("LANDENIA_TOUR", "https://landenia.example/landenia/app/");
+    public static readonly Uri Autoriser = Adresse("LANDENIA_IDENTIFIANT", "https://id.landenia.example/", "application/o/authorize/");
+    public static readonly Uri Jeton    = Adresse("LANDENIA_IDENTIFIANT", "https://id.landenia.example/", "application/o/token/");
+    public static readonly Uri Revoquer = Adresse("LANDENIA_IDENTIFIANT", "https://id.landenia.example/", "application/o/revoke/");
+
+    /// <summary>
+    /// La variable d'environnement, quand elle est posée, remplace la racine écrite ici : elle pointe
+    /// le programme sur une tour d'essai (stubs/Tour).
+    /// </summary>
+    private static Uri Adresse(string variable, string racine, string chemin = "")
+    {
+        var reglage = Environment.GetEnvironmentVariable(variable);
+        return new Uri(new Uri(string.IsNullOrWhiteSpace(reglage) ? racine : reglage.TrimEnd('/') + "/"), chemin);
+    }
 
     /// <summary>Vrai quand l'exe tourne depuis le dossier de build de Visual Studio.</summary>
     public static bool Developpement { get; } =

@@ -7,6 +7,8 @@ public sealed class ErreurLandenia : Exception
     /// Both are null when the caller omits them.
     /// </summary>
     public int? Statut { get; }
+
+    /// <summary>Délai de reprise indiqué par la tour (Retry-After), s'il l'a fourni.</summary>
     public TimeSpan? RetryApres { get; }
 
     public ErreurLandenia(string message, int? statut = null, TimeSpan? retryApres = null)

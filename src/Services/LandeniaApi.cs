@@ -6,21 +6,6 @@ using System.Text.Json;
 
 namespace Landenia.Services;
 
-/// <summary>Une erreur renvoyée à l'utilisateur avec un message déjà prêt à afficher (français).</summary>
-public sealed class ErreurLandenia : Exception
-{
-    public int? StatutHttp { get; }
-
-    /// <summary>Délai de reprise indiqué par la tour (Retry-After), s'il l'a fourni.</summary>
-    public TimeSpan? RetryApres { get; }
-
-    public ErreurLandenia(string message, int? statut = null, TimeSpan? retryApres = null) : base(message)
-    {
-        StatutHttp = statut;
-        RetryApres = retryApres;
-    }
-}
-
 /// <summary>
 /// Client HTTP de la tour Landenia : chaque requête porte le jeton Bearer fourni par Connexion.
 /// </summary>

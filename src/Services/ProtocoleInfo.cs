@@ -51,45 +51,6 @@ public enum NiveauDiagnostic
     Inconnu
 }
 
-/// <summary>Contrôle du diagnostic rapide : mot au foyer, couleur indicative.</summary>
-public sealed class DiagnosticElement
-{
-    /// <summary>
-    /// Enrober sets this after the control runs, so a control's own result can leave it empty.
-    /// </summary>
-    public string Cle { get; set; } = "";
-
-    public string Titre { get; set; } = "";
-
-    /// <summary>
-    /// The default keeps an element with no assigned level out of the global result.
-    /// </summary>
-    public NiveauDiagnostic Niveau { get; set; } = NiveauDiagnostic.Inconnu;
-
-    public string Detail { get; set; } = "";
-
-    /// <summary>Le contrôle n'a pas pu aller au bout (erreur ou délai).</summary>
-    public bool Partiel { get; set; }
-}
-
-/// <summary>Résultat complet du diagnostic rapide, dans l'ordre d'affichage fixe.</summary>
-public sealed class DiagnosticResultat
-{
-    /// <summary>
-    /// ExecuterAsync fills this in the fixed control order, with one entry per control even when it
-    /// failed.
-    /// </summary>
-    public List<DiagnosticElement> Elements { get; set; } = new();
-
-    /// <summary>Le pire des contrôles vérifiés.</summary>
-    public NiveauDiagnostic Global { get; set; } = NiveauDiagnostic.Inconnu;
-
-    /// <summary>
-    /// This is local time, from DateTime.Now.
-    /// </summary>
-    public DateTime Date { get; set; }
-}
-
 /// <summary>Informations de base de la machine cliente (lecture seule).</summary>
 public sealed class InfoMachine
 {
@@ -102,4 +63,20 @@ public sealed class InfoMachine
     public string? Processeur { get; set; }
     public string? Demarrage { get; set; }
     public List<LecteurInfo> Lecteurs { get; set; } = new();
+}
+
+/// <summary>Le système d'exploitation du poste.</summary>
+public sealed class OsInfo
+{
+    public string? Nom { get; set; }
+    public string? Version { get; set; }
+    public string? Build { get; set; }
+}
+
+/// <summary>Un lecteur local du poste, avec son espace libre.</summary>
+public sealed class LecteurInfo
+{
+    public string? Lettre { get; set; }
+    public double? TotalGo { get; set; }
+    public double? LibreGo { get; set; }
 }

@@ -1,9 +1,16 @@
 namespace Landenia.Services;
 
+/// <summary>Contrôle du diagnostic rapide : mot au foyer, couleur indicative.</summary>
 public sealed class DiagnosticElement
 {
+    /// <summary>
+    /// Enrober sets this after the control runs, so a control's own result can leave it empty.
+    /// </summary>
     public string Cle { get; set; } = "";
     public string Titre { get; set; } = "";
+    /// <summary>
+    /// The default keeps an element with no assigned level out of the global result.
+    /// </summary>
     public NiveauDiagnostic Niveau { get; set; } = NiveauDiagnostic.Inconnu;
     public string Detail { get; set; } = "";
 
@@ -11,10 +18,16 @@ public sealed class DiagnosticElement
     public bool Partiel { get; set; }
 }
 
+/// <summary>Résultat complet du diagnostic rapide, dans l'ordre d'affichage fixe.</summary>
 public sealed class DiagnosticResultat
 {
+    /// <summary>
+    /// ExecuterAsync fills this in the fixed control order, with one entry per control even when it
+    /// failed.
+    /// </summary>
     public List<DiagnosticElement> Elements { get; set; } = new();
 
+    /// <summary>Le pire des contrôles vérifiés.</summary>
     public NiveauDiagnostic Global { get; set; } = NiveauDiagnostic.Inconnu;
 
     /// <summary>
