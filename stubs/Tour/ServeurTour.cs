@@ -43,6 +43,7 @@ public static class ServeurTour
 
         RoutesIdentifiant(app, etat, compteParDefaut);
         RoutesTour.Ajouter(app, etat);
+        RoutesMessagerie.Ajouter(app, etat);
         return app;
     }
 
