@@ -181,6 +181,12 @@ public static class RoutesTour
                 if (r.depuis is null ? !Ouvertes.Contains(demande.Statut) : demande.Statut != r.depuis)
                     return ServeurTour.Refus(409, "Cette demande a changé entre-temps. Actualisez.");
                 demande.Statut = r.vers;
+                // Terminer la demande met fin à sa prise en main encore ouverte.
+                if (r.vers == "terminee" && etat.Prises.TryGetValue(id, out var prise) && prise.Motif is null)
+                {
+                    prise.Motif = "La demande a été terminée.";
+                    etat.Journaliser(demande, "fin", motif: prise.Motif);
+                }
                 return Results.Json(new { demande });
             }
         });

@@ -44,6 +44,7 @@ public static class ServeurTour
         RoutesIdentifiant(app, etat, compteParDefaut);
         RoutesTour.Ajouter(app, etat);
         RoutesMessagerie.Ajouter(app, etat);
+        RoutesPrise.Ajouter(app, etat);
         return app;
     }
 
