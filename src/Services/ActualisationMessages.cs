@@ -218,7 +218,8 @@ public sealed partial class ActualisationMessages
     {
         if (c.Nonlus <= 0 || c.Dernier is null) return false;
         if (c.Dernier.De is not null && c.Dernier.De == MonUid) return false;
-        if (c.Conv == ConversationVisible) return false;
+        // Le fil ouvert n'est vu que si la fenêtre est visible : caché, il s'annonce comme un autre.
+        if (FilVisibleActif && c.Conv == ConversationVisible) return false;
         if (annonces.TryGetValue(c.Conv, out var annonce))
         {
             var parties = annonce.Split('|');

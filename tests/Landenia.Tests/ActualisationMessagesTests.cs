@@ -137,8 +137,15 @@ public class ActualisationMessagesTests
         liste = [Conv("c1", "bob", 2, Msg("m3", "moi", "2026-12-01T09:06:00Z")), Conv("c2", "eve", 0, null)];
         await actualisation.RafraichirConversationsAsync();
         actualisation.ConversationVisible = "c2";
+        actualisation.FilVisibleActif = true;
         liste = [Conv("c1", "bob", 2, Msg("m3", "moi", "2026-12-01T09:06:00Z")), Conv("c2", "eve", 1, Msg("m4", "eve", "2026-12-01T09:07:00Z"))];
         await actualisation.RafraichirConversationsAsync();
         Assert.Single(avis);
+
+        // Fenêtre cachée : le fil ouvert n'est plus sous les yeux, son nouveau message s'annonce.
+        actualisation.FilVisibleActif = false;
+        liste = [Conv("c1", "bob", 2, Msg("m3", "moi", "2026-12-01T09:06:00Z")), Conv("c2", "eve", 2, Msg("m5", "eve", "2026-12-01T09:08:00Z"))];
+        await actualisation.RafraichirConversationsAsync();
+        Assert.Equal("c2", avis[^1].Conv);
     }
 }
