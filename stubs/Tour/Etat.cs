@@ -96,16 +96,16 @@ public sealed partial class Etat
     public Etat()
     {
         var julie = Comptes[0];
-        var il_y_a = (int jours) => DateTimeOffset.UtcNow.AddDays(-jours).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+        var ilYa = (int jours) => DateTimeOffset.UtcNow.AddDays(-jours).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         Billets.Add(new Billet
         {
             Id = "b-1", Numero = 1041, Sujet = "L'imprimante n'imprime plus", Appareil = "Portable HP",
-            Description = "Depuis hier, rien ne sort de l'imprimante.", Cree = il_y_a(3), Maj = il_y_a(2),
-            Fil = [new(il_y_a(2), "selbemex", "Bonjour, pouvez-vous vérifier que l'imprimante est allumée et branchée ?")],
+            Description = "Depuis hier, rien ne sort de l'imprimante.", Cree = ilYa(3), Maj = ilYa(2),
+            Fil = [new(ilYa(2), "selbemex", "Bonjour, pouvez-vous vérifier que l'imprimante est allumée et branchée ?")],
             Proprietaire = julie.Uid,
         });
-        Factures.Add(new("f-1", 2101, "Dépannage à distance", 8550, null, "payee", null, il_y_a(20)) { Proprietaire = julie.Uid });
-        Factures.Add(new("f-2", 2117, "Forfait annuel", null, "Selon l'entente", "envoyee", "Envoyée par courriel", il_y_a(4)) { Proprietaire = julie.Uid });
+        Factures.Add(new("f-1", 2101, "Dépannage à distance", 8550, null, "payee", null, ilYa(20)) { Proprietaire = julie.Uid });
+        Factures.Add(new("f-2", 2117, "Forfait annuel", null, "Selon l'entente", "envoyee", "Envoyée par courriel", ilYa(4)) { Proprietaire = julie.Uid });
         var demain = DateTime.Today.AddDays(2).AddHours(10);
         RendezVous.Add(new RendezVous
         {
