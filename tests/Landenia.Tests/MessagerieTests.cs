@@ -170,6 +170,15 @@ public class RegleMessagerieTests
         Assert.NotNull(Messagerie.VerifierPieceJointe(" ", 10));
     }
 
+    [Fact]
+    public void TailleLisible_en_octets_Ko_et_Mo_a_la_francaise()
+    {
+        Assert.Equal("", Messagerie.TailleLisible(null));
+        Assert.Equal("512 octets", Messagerie.TailleLisible(512));
+        Assert.Equal("1,5 Ko", Messagerie.TailleLisible(1536));
+        Assert.Equal("25 Mo", Messagerie.TailleLisible(26_214_400));
+    }
+
     [Theory]
     [InlineData(@"..\..\Windows\system32\evil.exe", "evil.exe")]
     [InlineData("dossier/photo.JPG", "photo.JPG")]
