@@ -114,7 +114,7 @@ public partial class App : Application
         }
         else
         {
-            Veilleur.Arreter();
+            // Le veilleur continue sans compte : il oublie son relevé et ne réannonce rien à la reconnexion.
             Messages.Reinitialiser();
             // Sans compte, la tour ne peut plus être prévenue : l'arrêt reste local.
             await Prise.ArreterAsync("Le compte s'est déconnecté.", false);
