@@ -54,6 +54,21 @@ public static class RoutesTour
             }
         });
 
+        // Selbemex n'est pas ce programme : cette route joue sa réponse sur le billet d'un client.
+        app.MapPost("/tableau/billets/{id}/repondre", (HttpContext c, string id, CorpsTexte t) =>
+        {
+            if (!c.Qui().Admin) return ServeurTour.Refus(403, "Réservé à l'aidant.");
+            if (string.IsNullOrWhiteSpace(t.Texte)) return ServeurTour.Refus(400, "La réponse est vide.");
+            lock (etat.Verrou)
+            {
+                var billet = etat.Billets.Find(b => b.Id == id);
+                if (billet is null) return ServeurTour.Refus(404, "Ce billet n'existe pas.");
+                billet.Maj = Etat.Maintenant();
+                billet.Fil.Add(new(billet.Maj, "selbemex", t.Texte.Trim()));
+                return Results.Json(new { billet });
+            }
+        });
+
         // ----- Factures -----
         app.MapGet("/mivatro/factures/mes", (HttpContext c) =>
         {
@@ -127,6 +142,24 @@ public static class RoutesTour
                     default:
                         return ServeurTour.Refus(404, "Action inconnue.");
                 }
+                return Results.Json(new { rdv });
+            }
+        });
+
+        // L'agenda de l'aidant n'est pas ce programme : cette route lui fait proposer un autre moment.
+        app.MapPost("/tableau/rdv/{id}/proposer", (HttpContext c, string id, Proposition b) =>
+        {
+            if (!c.Qui().Admin) return ServeurTour.Refus(403, "Réservé à l'aidant.");
+            if (!DateTime.TryParseExact(b.Debut, "yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var debut))
+                return ServeurTour.Refus(400, "Le moment proposé est illisible.");
+            lock (etat.Verrou)
+            {
+                var rdv = etat.RendezVous.Find(r => r.Id == id);
+                if (rdv is null) return ServeurTour.Refus(404, "Ce rendez-vous n'existe pas.");
+                if (rdv.Statut is not ("demande" or "propose" or "confirme"))
+                    return ServeurTour.Refus(409, "Ce rendez-vous ne peut plus être modifié.");
+                rdv.Statut = "propose";
+                rdv.Propose = new(Etat.Local(debut), Etat.Texte(Etat.Local(debut)), b.Message ?? "");
                 return Results.Json(new { rdv });
             }
         });
@@ -225,4 +258,5 @@ public static class RoutesTour
     public sealed record CorpsTexte(string? Texte);
     public sealed record DemandeRendezVous(string? Type, string? Debut, string? Adresse, string? Telephone, string? Message);
     public sealed record Poste(string? Installation);
+    public sealed record Proposition(string? Debut, string? Message);
 }

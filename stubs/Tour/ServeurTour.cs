@@ -18,6 +18,9 @@ public static class ServeurTour
         var builder = WebApplication.CreateBuilder(args);
         var port = builder.Configuration.GetValue("Tour:Port", 5080);
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        // La légende d'un fichier (4000 caractères) voyage dans la requête : jusqu'à 9 caractères encodés
+        // chacun, bien au-delà des 8 Ko de Kestrel.
+        builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestLineSize = 64 * 1024);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         var etat = new Etat();
