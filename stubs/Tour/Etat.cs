@@ -49,6 +49,8 @@ public sealed class RendezVous
     public string? Message { get; init; }
     public string? Reponse { get; set; }
     internal string Proprietaire = "";
+    /// <summary>Encore en cours : il tient son créneau et peut changer.</summary>
+    internal bool EnCours => Statut is "demande" or "propose" or "confirme";
 }
 
 public sealed class DemandeAssistance

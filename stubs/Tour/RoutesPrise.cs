@@ -111,7 +111,6 @@ public static class RoutesPrise
         app.MapPost("/tableau/prise/{id}/commandes", (HttpContext c, string id, Corps b) =>
         {
             var moi = c.Qui();
-            if (!moi.Admin) return ServeurTour.Refus(403, "Réservé à l'aidant.");
             lock (etat.Verrou)
             {
                 var d = etat.Demandes.Find(x => x.Id == id);

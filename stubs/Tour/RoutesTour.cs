@@ -55,9 +55,8 @@ public static class RoutesTour
         });
 
         // Selbemex n'est pas ce programme : cette route joue sa réponse sur le billet d'un client.
-        app.MapPost("/tableau/billets/{id}/repondre", (HttpContext c, string id, CorpsTexte t) =>
+        app.MapPost("/tableau/billets/{id}/repondre", (string id, CorpsTexte t) =>
         {
-            if (!c.Qui().Admin) return ServeurTour.Refus(403, "Réservé à l'aidant.");
             if (string.IsNullOrWhiteSpace(t.Texte)) return ServeurTour.Refus(400, "La réponse est vide.");
             lock (etat.Verrou)
             {
@@ -134,7 +133,7 @@ public static class RoutesTour
                         rdv.Propose = null;
                         rdv.Statut = "confirme";
                         break;
-                    case "annuler" when rdv.Statut is "demande" or "propose" or "confirme":
+                    case "annuler" when rdv.EnCours:
                         rdv.Statut = "annule";
                         break;
                     case "accepter" or "annuler":
@@ -147,16 +146,15 @@ public static class RoutesTour
         });
 
         // L'agenda de l'aidant n'est pas ce programme : cette route lui fait proposer un autre moment.
-        app.MapPost("/tableau/rdv/{id}/proposer", (HttpContext c, string id, Proposition b) =>
+        app.MapPost("/tableau/rdv/{id}/proposer", (string id, Proposition b) =>
         {
-            if (!c.Qui().Admin) return ServeurTour.Refus(403, "Réservé à l'aidant.");
             if (!DateTime.TryParseExact(b.Debut, "yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var debut))
                 return ServeurTour.Refus(400, "Le moment proposé est illisible.");
             lock (etat.Verrou)
             {
                 var rdv = etat.RendezVous.Find(r => r.Id == id);
                 if (rdv is null) return ServeurTour.Refus(404, "Ce rendez-vous n'existe pas.");
-                if (rdv.Statut is not ("demande" or "propose" or "confirme"))
+                if (!rdv.EnCours)
                     return ServeurTour.Refus(409, "Ce rendez-vous ne peut plus être modifié.");
                 rdv.Statut = "propose";
                 rdv.Propose = new(Etat.Local(debut), Etat.Texte(Etat.Local(debut)), b.Message ?? "");
@@ -246,7 +244,7 @@ public static class RoutesTour
         for (int h = 9; h <= 16; h++)
         {
             var debut = jour.ToDateTime(new TimeOnly(h, 0));
-            if (!etat.RendezVous.Any(r => r.Statut is "demande" or "propose" or "confirme" && r.Debut == Etat.Local(debut)))
+            if (!etat.RendezVous.Any(r => r.EnCours && r.Debut == Etat.Local(debut)))
                 yield return $"{h:00}:00";
         }
     }

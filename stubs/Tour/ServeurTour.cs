@@ -39,6 +39,13 @@ public static class ServeurTour
                     await contexte.Response.WriteAsJsonAsync(new { erreur = "Jeton absent ou inconnu." });
                     return;
                 }
+                // Les routes du tableau jouent l'équipe : le jeton d'un client n'y entre pas.
+                if (contexte.Request.Path.StartsWithSegments("/tableau") && !compte.Admin)
+                {
+                    contexte.Response.StatusCode = 403;
+                    await contexte.Response.WriteAsJsonAsync(new { erreur = "Réservé à l'aidant." });
+                    return;
+                }
                 contexte.Items["compte"] = compte;
             }
             await suite();
