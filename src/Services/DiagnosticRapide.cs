@@ -492,10 +492,11 @@ public static class DiagnosticRapide
     {
         // Cultures are tried in order, and the first one giving a date in year 2001 or later and
         // no later than tomorrow wins. A parse outside that range falls through to the next
-        // culture.
+        // culture. The invariant one comes first: the hotfix log writes the month first whatever
+        // the machine's culture, and a French culture would read 3/12 as the 3rd of December.
         if (string.IsNullOrWhiteSpace(texte)) return null;
         CultureInfo[] cultures = {
-            CultureInfo.CurrentCulture, CultureInfo.InvariantCulture,
+            CultureInfo.InvariantCulture, CultureInfo.CurrentCulture,
             new CultureInfo("fr-FR"), new CultureInfo("en-US")
         };
         foreach (CultureInfo culture in cultures)

@@ -62,6 +62,11 @@ public class RegleDiagnosticTests
         Assert.Null(DiagnosticRapide.AnalyserDate("1999-01-01"));
         Assert.Null(DiagnosticRapide.AnalyserDate(DateTime.Now.AddDays(5).ToString("yyyy-MM-dd")));
         Assert.Null(DiagnosticRapide.AnalyserDate("pas une date"));
+        // Le journal des correctifs écrit le mois en premier, même sur un poste en français.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("fr-FR");
+        try { Assert.Equal(new DateTime(2024, 3, 12), DiagnosticRapide.AnalyserDate("3/12/2024")); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
