@@ -172,18 +172,18 @@ public sealed partial class ActualisationMessages
     {
         var epoqueLecture = epoque;
         var conversations = await lireConversations.Invoke(t).ConfigureAwait(false);
-        if (epoqueLecture != epoque) return;
-        dernieresConversations = maintenant();
-        DerniereListe = conversations;
-        var nonlus = conversations.Sum(c => c.Nonlus);
-        var premierePrise = !referencePrise;
-        referencePrise = true;
-        dernierTotal = nonlus;
-        PublierTotal(nonlus);
-
+        int nonlus;
         var avis = new List<AvisMessage>();
+        // Vérifiée sous le verrou : un Reinitialiser ne peut pas passer entre l'époque et les écritures.
         lock (verrou)
         {
+            if (epoqueLecture != epoque) return;
+            dernieresConversations = maintenant();
+            DerniereListe = conversations;
+            nonlus = conversations.Sum(c => c.Nonlus);
+            var premierePrise = !referencePrise;
+            referencePrise = true;
+            dernierTotal = nonlus;
             foreach (var c in conversations)
             {
                 var cle = CleAvis(c);
@@ -196,6 +196,7 @@ public sealed partial class ActualisationMessages
             }
         }
         // Les événements sont publiés hors du verrou.
+        PublierTotal(nonlus);
         foreach (var a in avis) Avis?.Invoke(a);
         ConversationsChangees?.Invoke(conversations);
     }

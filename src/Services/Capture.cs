@@ -28,8 +28,12 @@ public static class Capture
         int largeur = GetSystemMetrics(0);  // SM_CXSCREEN
         int hauteur = GetSystemMetrics(1);  // SM_CYSCREEN
         var bmp = new Bitmap(largeur, hauteur, PixelFormat.Format32bppArgb);
-        using (var g = Graphics.FromImage(bmp))
-            g.CopyFromScreen(0, 0, 0, 0, new Size(largeur, hauteur), CopyPixelOperation.SourceCopy);
+        try
+        {
+            using (var g = Graphics.FromImage(bmp))
+                g.CopyFromScreen(0, 0, 0, 0, new Size(largeur, hauteur), CopyPixelOperation.SourceCopy);
+        }
+        catch { bmp.Dispose(); throw; } // une copie refusée (session verrouillée) ne garde pas l'image
         // Réduite à 1600 px de large, sans plafond de poids.
         return Compresser(bmp, 1600, int.MaxValue, 70, parLargeur: true);
     }
@@ -42,8 +46,12 @@ public static class Capture
         int x = GetSystemMetrics(76), y = GetSystemMetrics(77);             // SM_XVIRTUALSCREEN / YVIRTUALSCREEN
         int l = GetSystemMetrics(78), h = GetSystemMetrics(79);             // SM_CX / CYVIRTUALSCREEN
         var bmp = new Bitmap(l, h, PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        g.CopyFromScreen(x, y, 0, 0, new Size(l, h), CopyPixelOperation.SourceCopy);
+        try
+        {
+            using var g = Graphics.FromImage(bmp);
+            g.CopyFromScreen(x, y, 0, 0, new Size(l, h), CopyPixelOperation.SourceCopy);
+        }
+        catch { bmp.Dispose(); throw; } // une copie refusée (session verrouillée) ne garde pas l'image
         return bmp;
     }
 

@@ -17,6 +17,8 @@ public sealed class VeilleurBillets
     /// Non-null exactly while a loop is running; Demarrer uses it to refuse a second loop.
     /// </summary>
     private CancellationTokenSource? arret;
+    // La dernière boucle lancée : une nouvelle attend qu'elle ait fini sa consultation.
+    private Task? boucle;
 
     /// <summary>Une consultation a vu du nouveau (réponse, statut, ou billet apparu/disparu).</summary>
     public event Action? BilletsChanges;
@@ -38,8 +40,15 @@ public sealed class VeilleurBillets
         }
 
         arret = new CancellationTokenSource();
-        // Not awaited: the loop runs on its own and stops when this token is cancelled.
-        BoucleAsync(arret.Token);
+        var jeton = arret.Token;
+        var ancienne = boucle;
+        // Not awaited: the loop runs on its own and stops when this token is cancelled. It starts
+        // once the stopped loop has ended, so two checks never share the snapshot.
+        boucle = Task.Run(async () =>
+        {
+            if (ancienne is not null) { try { await ancienne.ConfigureAwait(false); } catch { /* arrêt de l'ancienne boucle */ } }
+            await BoucleAsync(jeton).ConfigureAwait(false);
+        });
     }
 
     public void Arreter()

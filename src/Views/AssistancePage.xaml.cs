@@ -31,6 +31,7 @@ public sealed partial class AssistancePage : Page
     private readonly List<EvenementTour> evenementsTour = [];
     private string? demandeAffichee;  // demande dont le journal du poste est montré
     private bool rattrapageEnCours;
+    private string? rattrapageReporte;  // demande dont l'historique a été demandé pendant un rattrapage
     private DateTimeOffset? finPrise;
     private bool ouverturePrise;
     private bool chargee;
@@ -98,7 +99,9 @@ public sealed partial class AssistancePage : Page
         var demande = DemandeChoisieId;
         var jeton = navigation?.Token;
         // rattrapageEnCours stops the 5-second timer from starting a second fetch while one is in
-        // flight. A null token means the page has been left.
+        // flight. A null token means the page has been left. A history asked for meanwhile (another
+        // request chosen, a session just stopped) is fetched once the one in flight ends.
+        if (rattrapageEnCours && aussiSansPrise) rattrapageReporte = demande;
         if (demande == null || jeton == null || poste.Length == 0 || rattrapageEnCours) return;
         var aPriseIci = app.Prise.DemandeId == demande && (app.Prise.EstOuverte || app.Prise.EstEnArret);
         if (!aPriseIci && !aussiSansPrise) return;
@@ -115,7 +118,13 @@ public sealed partial class AssistancePage : Page
         }
         catch (OperationCanceledException) { }
         catch (Exception) { }
-        finally { rattrapageEnCours = false; }
+        finally
+        {
+            rattrapageEnCours = false;
+            var reporte = rattrapageReporte;
+            rattrapageReporte = null;
+            if (reporte != null && reporte == DemandeChoisieId) _ = RattraperJournalAsync(aussiSansPrise: true);
+        }
     }
 
     /// <summary>

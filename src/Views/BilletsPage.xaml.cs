@@ -45,6 +45,7 @@ public sealed partial class BilletsPage : Page
     private async Task ChargerAsync(string? choisir = null)
     {
         Chargement.IsActive = true;
+        Chargement.Visibility = Visibility.Visible;
         // Take the current selection before ItemsSource is replaced, because replacing the list
         // loses the selection and a refresh should stay on the same request.
         choisir ??= Liste.SelectedItem is Billet selectionne ? selectionne.Id : null;

@@ -419,6 +419,8 @@ public sealed partial class MessageriePage : Page
         {
             minuterie.Start();
             app.Messages.FilVisibleActif = true;
+            // Les images annulées quand la fenêtre s'est cachée sont redemandées par un nouveau dessin.
+            Reconstruire(defilerEnBas: ProcheDuBas());
             _ = LireFilAsync(premiere: false);
         }
         else
