@@ -8,17 +8,13 @@ public abstract record EtatPrise
     /// <summary>Aucune prise, aucune demande.</summary>
     public sealed record Inactive : EtatPrise;
 
-    /// <summary>
-    /// Demande en attente de la réponse d'un adulte.
-    /// </summary>
+    /// <summary>Arrêt demandé ; la commande en cours est arrêtée avant la fin de la prise.</summary>
     public sealed record ArretEnCours(string Motif) : EtatPrise;
 
     /// <summary>Demande acceptée, prise en cours jusqu'à <see cref="Fin"/>.</summary>
     public sealed record Ouverte(DateTimeOffset Fin) : EtatPrise;
 
-    /// <summary>
-    /// Un adulte a refusé ; le motif explique le refus.
-    /// </summary>
+    /// <summary>Prise terminée ; le motif dit pourquoi.</summary>
     public sealed record Arretee(string Motif) : EtatPrise;
 }
 
