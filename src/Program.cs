@@ -44,9 +44,8 @@ public static class Program
 
         // Une seule instance : sans enregistrement, deux lancements se
         // superposent sans se parler et chacun pose sa fenêtre.
-        var app = Config.Developpement;
         // Separate keys let a development build run next to the installed one.
-        var key = app ? "landenia-principal-dev" : "landenia-principal";
+        var key = Config.Developpement ? "landenia-principal-dev" : "landenia-principal";
 
         var instance = AppInstance.FindOrRegisterForKey(key);
 

@@ -31,7 +31,7 @@ internal sealed class JobProcessus : IDisposable
         var poignee = CreateJobObjectW(nint.Zero, null);
         if (poignee == nint.Zero)
             throw new InvalidOperationException("Le job de contrôle des processus n'a pas pu être créé (erreur " + Marshal.GetLastWin32Error() + ").");
-        var infos = new LimitesEtendues { De_Base = new() { Drapeaux = LimiteTuerALaFermeture } };
+        var infos = new LimitesEtendues { DeBase = new() { Drapeaux = LimiteTuerALaFermeture } };
         // The struct mirrors the native layout; nuint fields keep the size right on both 32- and
         // 64-bit.
         if (!SetInformationJobObject(poignee, ClasseLimitesEtendues, ref infos, Marshal.SizeOf<LimitesEtendues>()))
@@ -146,7 +146,7 @@ internal sealed class JobProcessus : IDisposable
     [StructLayout(LayoutKind.Sequential)]
     struct LimitesEtendues
     {
-        public LimitesDeBase De_Base;
+        public LimitesDeBase DeBase;
         public CompteursEs Es;
         public nuint MemoireProcessus;
         public nuint MemoireJob;

@@ -202,19 +202,19 @@ public sealed class JournalTour
         var cmd = e.TryGetProperty("commande", out var c) ? c : default;
         var quoi = UneLigne(Texte(cmd, "resume"), 160);
         var raison = UneLigne(Texte(e, "motif") ?? Texte(e, "raison"), 160);
-        var par2 = string.IsNullOrEmpty(par) ? "L'équipe" : par;
+        var auteur = string.IsNullOrEmpty(par) ? "L'équipe" : par;
         string phrase = type switch
         {
             "prise-ouverte" => "Prise en main ouverte.",
             "connexion" => "Le poste s'est connecté à la tour.",
             "deconnexion" => "Le poste a perdu la connexion avec la tour.",
-            "commande" => $"{par2} demande : {(quoi.Length > 0 ? quoi : Texte(cmd, "type") ?? "une commande")}",
+            "commande" => $"{auteur} demande : {(quoi.Length > 0 ? quoi : Texte(cmd, "type") ?? "une commande")}",
             "resultat" => "Résultat (" + (statut ?? "?") + ")"
                 + (UneLigne(Texte(e, "sortie") ?? Texte(e, "erreur"), 120) is { Length: > 0 } r
                     ? " : " + r : ""),
             "refus" => "Refusé par la tour (" + (Texte(e, "categorie") ?? "politique") + ")"
                 + (raison.Length > 0 ? " : " + raison : ""),
-            "arret" => $"Arrêt demandé par {par2}"
+            "arret" => $"Arrêt demandé par {auteur}"
                 + (raison.Length > 0 ? " : " + raison : ""),
             "fin" => "Fin de la prise en main" + (raison.Length > 0 ? " : " + raison : ""),
             _ => type.Length > 0 ? type + (quoi.Length > 0 ? " : " + quoi : "") : "Événement",

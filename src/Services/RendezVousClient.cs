@@ -60,12 +60,12 @@ public static class RendezVousClient
         }
 
         // Format envoyé au serveur : YYYY-MM-DDTHH:mm.
-        var debincal = date.ToDateTime(heureChoisie).ToString("yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture);
+        var debut = date.ToDateTime(heureChoisie).ToString("yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture);
         return EnvoyerAsync(api, $"{Chemin}/demandes",
             new
             {
                 type = type.Id,
-                debut = debincal,
+                debut,
                 adresse = type.AvecAdresse ? adresse.Trim() : "",
                 telephone = telephone.Trim(),
                 message = message.Trim()

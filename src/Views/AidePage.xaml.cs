@@ -128,19 +128,19 @@ public sealed partial class AidePage : Page
     {
         try
         {
-            var sélecteur = new FileOpenPicker
+            var selecteur = new FileOpenPicker
             {
                 ViewMode = PickerViewMode.Thumbnail,
                 SuggestedStartLocation = PickerLocationId.PicturesLibrary
             };
             foreach (var extension in new[] { ".jpg", ".jpeg", ".png", ".bmp", ".gif" })
             {
-                sélecteur.FileTypeFilter.Add(extension);
+                selecteur.FileTypeFilter.Add(extension);
             }
             // The picker needs the window handle in a desktop WinUI app.
-            InitializeWithWindow.Initialize(sélecteur, WindowNative.GetWindowHandle(app.Fenetre!));
+            InitializeWithWindow.Initialize(selecteur, WindowNative.GetWindowHandle(app.Fenetre!));
 
-            var choisis = await sélecteur.PickMultipleFilesAsync();
+            var choisis = await selecteur.PickMultipleFilesAsync();
             if (choisis == null)
             {
                 return;

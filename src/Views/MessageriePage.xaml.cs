@@ -893,9 +893,9 @@ public sealed partial class MessageriePage : Page
                 MaxWidth = 180,
                 VerticalAlignment = VerticalAlignment.Center
             });
-        var bas = new HyperlinkButton { Content = "Enregistrer", Padding = new Thickness(4, 0, 4, 0) };
-        bas.Click += async (_, _) => await EnregistrerAsync(f);
-        ligne.Children.Add(bas);
+        var enregistrer = new HyperlinkButton { Content = "Enregistrer", Padding = new Thickness(4, 0, 4, 0) };
+        enregistrer.Click += async (_, _) => await EnregistrerAsync(f);
+        ligne.Children.Add(enregistrer);
         conteneur.Children.Add(ligne);
         if (f.Gif is { } giphy)
         {
