@@ -43,7 +43,7 @@ internal static class CheminSur
         // When the reparse attribute is set, this field holds the reparse tag.
         uint etiquette = d.Reserve0;
         // The mask clears bits 12 to 15, so every variant of the cloud placeholder tag matches.
-        if ((etiquette & 0xFFFF0FFFu) == TagNuage) return false;    // placeholder nuage : normal
+        if ((etiquette & ~MasqueNuage) == TagNuage) return false;    // placeholder nuage : normal
         if (etiquette == TagDedup) return false;                    // déduplication Windows : normal
         return true;
     }
@@ -98,7 +98,7 @@ internal static class CheminSur
     public static string ProblemeDeHandle(SafeFileHandle handle, bool refuserLiensPhysiques)
     {
         nint h = handle.DangerousGetHandle();
-        if (GetFileType(h) != 1)                            // FILE_TYPE_DISK
+        if (GetFileType(h) != TypeDisque)
             return "Ce n'est pas un fichier sur le disque (périphérique ou tube).";
         if (!GetFileInformationByHandle(h, out InfoHandle info))
             return "Le type de ce fichier n'a pas pu être vérifié.";

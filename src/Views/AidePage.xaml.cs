@@ -236,9 +236,9 @@ public sealed partial class AidePage : Page
         }
         images.AddRange(photos);
 
-        // The 4000 limit counts the whole text after the technical sheet, its two newlines and any
+        // The limit counts the whole text after the technical sheet, its two newlines and any
         // diagnostic are appended, not just the description.
-        if (texte.Length > 4000)
+        if (texte.Length > Billets.DescriptionMax)
         {
             MontrerMessage(InfoBarSeverity.Warning,
                 $"Le texte complet fait {texte.Length} caractères (4000 au maximum). " +
@@ -247,7 +247,7 @@ public sealed partial class AidePage : Page
         }
         // The limit applies to the raw bytes of all images together. For example, a 1.2 MB capture
         // plus two 1.2 MB photos is 3.6 MB, so the send is refused.
-        if (images.Sum(i => i.Length) > 3500000)
+        if (images.Sum(i => i.Length) > Capture.TotalMax)
         {
             MontrerMessage(InfoBarSeverity.Warning,
                 "Les images sont trop lourdes pour un seul envoi. Retirez une ou deux photos.");

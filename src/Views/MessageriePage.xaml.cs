@@ -346,7 +346,7 @@ public sealed partial class MessageriePage : Page
         bouton.Content = "Annuler l’écoute";
         try
         {
-            var (octets, _, type) = await Messagerie.TelechargerAsync(app.Api, conv, fichier.Id, 26_214_400, jeton: jeton);
+            var (octets, _, type) = await Messagerie.TelechargerAsync(app.Api, conv, fichier.Id, Messagerie.PieceJointeMax, jeton: jeton);
             if (jeton.IsCancellationRequested) return;
             // The content type returned with the download is checked too, not only the file name's
             // extension.
@@ -671,7 +671,7 @@ public sealed partial class MessageriePage : Page
         // The thread may change while the dialog is open. The send is skipped if `sessionFil` is
         // no longer the one captured here.
         var session = sessionFil;
-        var texte = Champ("Message", 4000, message.Texte);
+        var texte = Champ("Message", Messagerie.TexteMax, message.Texte);
         texte.AcceptsReturn = true;
         texte.TextWrapping = TextWrapping.Wrap;
         texte.MaxHeight = 260;
@@ -1006,8 +1006,8 @@ public sealed partial class MessageriePage : Page
             return;
         }
         var legende = Brouillon.Text;
-        // 4000 characters is the same limit the edit field uses.
-        if (legende.Length > 4000)
+        // The same limit as the edit field.
+        if (legende.Length > Messagerie.TexteMax)
         {
             MontrerMessageFil(InfoBarSeverity.Warning, "Le texte est trop long pour accompagner le fichier.");
             return;
@@ -1076,7 +1076,7 @@ public sealed partial class MessageriePage : Page
         try
         {
             var (octets, nom, _) = await Messagerie.TelechargerAsync(app.Api, conv, f.Id,
-                26_214_400, true, lectureFil?.Token ?? CancellationToken.None);
+                Messagerie.PieceJointeMax, true, lectureFil?.Token ?? CancellationToken.None);
             var dossier = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Downloads", "Landenia");
@@ -1455,7 +1455,7 @@ public sealed partial class MessageriePage : Page
     /// For example, 75 seconds shows "1:15". Values are clamped to 0–600 seconds.
     /// </summary>
     private static string DureeAffichee(double secondes)
-        => TimeSpan.FromSeconds(Math.Clamp(secondes, 0, 600)).ToString(@"m\:ss");
+        => TimeSpan.FromSeconds(Math.Clamp(secondes, 0, Messagerie.VocalMax)).ToString(@"m\:ss");
 
     private async void Brouillon_TextChanged(object sender, TextChangedEventArgs e)
     {
