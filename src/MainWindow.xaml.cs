@@ -50,8 +50,8 @@ public sealed partial class MainWindow : Window
     private void Afficher()
     {
         bool pret = this.app.Connexion.EstConnecte;
-        ((UIElement)EcranConnexion).Visibility = pret ? Visibility.Collapsed : Visibility.Visible;
-        ((UIElement)Navigation).Visibility = pret ? Visibility.Visible : Visibility.Collapsed;
+        EcranConnexion.Visibility = pret ? Visibility.Collapsed : Visibility.Visible;
+        Navigation.Visibility = pret ? Visibility.Visible : Visibility.Collapsed;
 
         // Only an empty frame goes to the home page, so a repeated Change while signed in leaves
         // the current page alone.
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
     {
         // Zero or a negative total hides the badge instead of showing it empty.
         PastilleMessages.Value = total;
-        ((UIElement)PastilleMessages).Visibility = total > 0 ? Visibility.Visible : Visibility.Collapsed;
+        PastilleMessages.Visibility = total > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Navigation_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)

@@ -114,7 +114,7 @@ internal static class CheminSur
 
     private const uint ReparseAttribut = 0x400, DossierAttribut = 0x10, TypeDisque = 1;
     private const uint TagNuage = 0x9000001A, MasqueNuage = 0xF000u;   // tags des placeholders nuage
-    private const uint TagDedup = unchecked((uint)0x80000013);         // déduplication Windows : un simple duplicat, PAS un lien
+    private const uint TagDedup = 0x80000013;                           // déduplication Windows : un simple duplicat, PAS un lien
 
     /// <summary>
     /// Pack = 4 keeps the longs on 4-byte offsets, matching the layout of the native FILETIME

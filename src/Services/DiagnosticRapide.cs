@@ -452,8 +452,8 @@ public static class DiagnosticRapide
             // The registry value is parsed as UTC and converted to local time before it is
             // compared with the WMI dates.
             if (DateTime.TryParse(cle?.GetValue("LastSuccessTime") as string,
-                    System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var dt))
+                    CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var dt))
             {
                 DateTime local = dt.ToLocalTime();
                 if (!derniere.HasValue || local > derniere) derniere = local;
@@ -480,7 +480,7 @@ public static class DiagnosticRapide
             _ => " Cette date ne prouve pas qu'aucune mise à jour n'est en attente."
         };
         // The cast truncates. 45.9 days shows "45 jour(s)" but is already classified Orange.
-        string detail = $"Dernier correctif détecté le {derniere.Value.ToString("d MMMM yyyy", new System.Globalization.CultureInfo("fr-CA"))} (il y a {(int)jours} jour(s))." + consequence;
+        string detail = $"Dernier correctif détecté le {derniere.Value.ToString("d MMMM yyyy", new CultureInfo("fr-CA"))} (il y a {(int)jours} jour(s))." + consequence;
         return new DiagnosticElement { Niveau = niveau, Detail = detail };
     }
 
@@ -501,7 +501,7 @@ public static class DiagnosticRapide
         };
         foreach (CultureInfo culture in cultures)
         {
-            if (DateTime.TryParse(texte, culture, System.Globalization.DateTimeStyles.None, out DateTime d))
+            if (DateTime.TryParse(texte, culture, DateTimeStyles.None, out DateTime d))
             {
                 if (d.Year > 2000 && d <= DateTime.Now.AddDays(1)) return d;
             }

@@ -203,9 +203,7 @@ public sealed class LandeniaApi
         try
         {
             // A literal JSON null body is reported as an empty reply.
-            var corps = await reponse.Content.ReadFromJsonAsync<T>(Json) ?? throw new ErreurLandenia("Réponse vide de la tour Landenia.");
-
-            return corps;
+            return await reponse.Content.ReadFromJsonAsync<T>(Json) ?? throw new ErreurLandenia("Réponse vide de la tour Landenia.");
         }
         catch (JsonException)
         {

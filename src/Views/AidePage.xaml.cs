@@ -262,7 +262,7 @@ public sealed partial class AidePage : Page
         EnAttente(true);
         try
         {
-            var billet = await Services.Billets.CreerAsync(
+            var billet = await Billets.CreerAsync(
                 app.Api, sujet, Appareil.Text.Trim(), texte, Telephone.Text.Trim(), images);
             // Le billet a bien été ouvert : on y va tout de suite.
             app.Fenetre?.Naviguer("billets", billet?.Id);

@@ -160,7 +160,7 @@ public sealed partial class DiagnosticPage : Page
             Height = 16,
             Fill = Pinceau(el.Niveau),
             VerticalAlignment = VerticalAlignment.Top,
-            Margin = new Microsoft.UI.Xaml.Thickness(0, 3, 0, 0)
+            Margin = new Thickness(0, 3, 0, 0)
         };
         var gauche = new StackPanel { Spacing = 2 };
         gauche.Children.Add(titre);
@@ -176,9 +176,9 @@ public sealed partial class DiagnosticPage : Page
         {
             Background = (Brush)App.Current.Resources["CardBackgroundFillColorDefaultBrush"],
             BorderBrush = (Brush)App.Current.Resources["CardStrokeColorDefaultBrush"],
-            BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
-            CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
-            Padding = new Microsoft.UI.Xaml.Thickness(18),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(18),
             Child = ligne
         };
     }

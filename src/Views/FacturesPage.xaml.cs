@@ -27,7 +27,7 @@ public sealed partial class FacturesPage : Page
         await ActualiserAsync();
     }
 
-    private async System.Threading.Tasks.Task ActualiserAsync()
+    private async Task ActualiserAsync()
     {
         // Skips a call made while a load is still running, such as a click during the navigation
         // load, so two results never race into Liste.
