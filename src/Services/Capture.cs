@@ -27,15 +27,8 @@ public static class Capture
     {
         int largeur = GetSystemMetrics(0);  // SM_CXSCREEN
         int hauteur = GetSystemMetrics(1);  // SM_CYSCREEN
-        var bmp = new Bitmap(largeur, hauteur, PixelFormat.Format32bppArgb);
-        try
-        {
-            using (var g = Graphics.FromImage(bmp))
-                g.CopyFromScreen(0, 0, 0, 0, new Size(largeur, hauteur), CopyPixelOperation.SourceCopy);
-        }
-        catch { bmp.Dispose(); throw; } // une copie refusée (session verrouillée) ne garde pas l'image
         // Réduite à 1600 px de large, sans plafond de poids.
-        return Compresser(bmp, 1600, int.MaxValue, 70, parLargeur: true);
+        return Compresser(Copier(0, 0, largeur, hauteur), 1600, int.MaxValue, 70, parLargeur: true);
     }
 
     /// <summary>Le bureau virtuel complet : tous les écrans réunis.</summary>
@@ -45,11 +38,17 @@ public static class Capture
         // one, so the copy starts there and lands at 0,0.
         int x = GetSystemMetrics(76), y = GetSystemMetrics(77);             // SM_XVIRTUALSCREEN / YVIRTUALSCREEN
         int l = GetSystemMetrics(78), h = GetSystemMetrics(79);             // SM_CX / CYVIRTUALSCREEN
-        var bmp = new Bitmap(l, h, PixelFormat.Format32bppArgb);
+        return Copier(x, y, l, h);
+    }
+
+    /// <summary>La zone d'écran donnée, posée en 0,0 d'une nouvelle image.</summary>
+    private static Bitmap Copier(int x, int y, int largeur, int hauteur)
+    {
+        var bmp = new Bitmap(largeur, hauteur, PixelFormat.Format32bppArgb);
         try
         {
             using var g = Graphics.FromImage(bmp);
-            g.CopyFromScreen(x, y, 0, 0, new Size(l, h), CopyPixelOperation.SourceCopy);
+            g.CopyFromScreen(x, y, 0, 0, new Size(largeur, hauteur), CopyPixelOperation.SourceCopy);
         }
         catch { bmp.Dispose(); throw; } // une copie refusée (session verrouillée) ne garde pas l'image
         return bmp;
